@@ -4,7 +4,7 @@ using System.Xml;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Utilities;
 using System.Threading;
-using ConnectedFieldLookup2010.ApplicationPages.Common;
+using EvtaDex.SharePoint.ApplicationPages.Common;
 
 namespace ConnectedFieldLookup2010.ApplicationPages
 {

@@ -8,6 +8,7 @@ namespace ConnectedFieldLookup2010.ApplicationPages
 
     using Microsoft.SharePoint;
     using Microsoft.SharePoint.WebControls;
+    using Common = EvtaDex.SharePoint.ApplicationPages.Common;
 
     using System.Web.UI;
     using System.Web.UI.WebControls;

@@ -3,7 +3,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
-using ConnectedFieldLookup2010.ApplicationPages.Common;
+using EvtaDex.SharePoint.ApplicationPages.Common;
 using Microsoft.SharePoint.Utilities;
 
 
