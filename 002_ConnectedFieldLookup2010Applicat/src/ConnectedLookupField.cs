@@ -126,6 +126,20 @@ namespace ConnectedFieldLookup2010.ApplicationPages
             }
         }
 
+        public override void OnAdded(SPAddFieldOptions op)
+        {
+            // The column has an ID only after base.OnAdded, so the values parked on the thread
+            // while it had none can now be written into its schema.
+            base.OnAdded(op);
+
+            SetFieldAttributeValue("ParentField", GetPropertyFromThread("ParentField"));
+            SetFieldAttributeValue("CanBeParent", GetPropertyFromThread("CanBeParent"));
+            SetFieldAttributeValue("SiteUrl", GetPropertyFromThread("SiteUrl"));
+
+            // The next column created on this thread must not pick up these values.
+            CleanThreadLocalStorage();
+        }
+
         public override BaseFieldControl FieldRenderingControl
         {
             get
