@@ -57,8 +57,9 @@ namespace EvtaDex.SharePoint.ApplicationPages
 				XmlDocument doc = new XmlDocument();
 
         // The cached schema is also updated by SetFieldAttributeValue, so reads see values set
-        // before the column exists.
-        if (_schemaXml == null) _schemaXml = this.SchemaXml;
+        // before the column exists. Once it has an ID, its stored schema is read anew, so base
+        // properties set since are not overwritten with an older copy.
+        if (_schemaXml == null || this.GetProperty("ID") != null) _schemaXml = this.SchemaXml;
 
 				try
 				{

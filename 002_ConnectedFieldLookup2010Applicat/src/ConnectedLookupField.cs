@@ -43,8 +43,8 @@ namespace ConnectedFieldLookup2010.ApplicationPages
 
         /// <summary>
         /// Each access builds a new XmlDocument from the cached schema. The cache is filled from
-        /// SchemaXml only once, so later writes must go through SetFieldAttributeValue to stay
-        /// visible.
+        /// SchemaXml once while the column has no ID, so later writes must go through
+        /// SetFieldAttributeValue to stay visible; once it has an ID, on every access.
         /// </summary>
         internal XmlNode Node
         {
@@ -55,7 +55,7 @@ namespace ConnectedFieldLookup2010.ApplicationPages
                 // Without a resolver, no external DTD or entity referenced by the schema is
                 // fetched.
                 doc.XmlResolver = null;
-                if (_schemaXml == null)
+                if (_schemaXml == null || GetProperty("ID") != null)
                     _schemaXml = SchemaXml;
 
                 try
