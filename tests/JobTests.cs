@@ -173,12 +173,18 @@ namespace Tests
         AddColumn(site, type, "City", "City", "Country");
         site.Open("Item.aspx?List=" + Orders + "&Mode=New").Choose("Field_Country", "France").Choose("Field_City", "Lyon").Click("Save");
 
-        foreach (string mode in new[] { "Edit", "Display" })
-        {
-          Page page = site.Open("Item.aspx?List=" + Orders + "&ID=2&Mode=" + mode);
-          Assert.Equal("France", page.SelectedText("Field_Country"));
-          Assert.Equal("Lyon", page.SelectedText("Field_City"));
-        }
+        Page page = site.Open("Item.aspx?List=" + Orders + "&ID=2&Mode=Edit");
+        Assert.Equal("France", page.SelectedText("Field_Country"));
+        Assert.Equal("Lyon", page.SelectedText("Field_City"));
+
+        page = page.Choose("Field_Country", "Spain");
+        Assert.Equal("Spain", page.SelectedText("Field_Country"));
+        Assert.Equal(new[] { "(None)", "Madrid" }, page.Options("Field_City"));
+        page.Choose("Field_City", "Madrid").Click("Save");
+
+        page = site.Open("Item.aspx?List=" + Orders + "&ID=2&Mode=Display");
+        Assert.Equal("Spain", page.SelectedText("Field_Country"));
+        Assert.Equal("Madrid", page.SelectedText("Field_City"));
       }
     }
   }

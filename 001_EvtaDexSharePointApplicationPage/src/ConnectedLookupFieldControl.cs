@@ -433,8 +433,10 @@ namespace EvtaDex.SharePoint.ApplicationPages
                 {
                     _ddlist.DataBind();
                 }
-                catch (ArgumentOutOfRangeException)
+                catch (ArgumentException)
                 {
+                    // Выбор, сохранённый до новой привязки, может отсутствовать в новом источнике
+                    // (ArgumentOutOfRangeException) или расходиться с индексом из отправленной формы (Mono).
                 }
                 _ddlist.Enabled = _ddlist.Items.Count > 0;                
 

@@ -427,7 +427,15 @@ namespace ConnectedFieldLookup2010.ApplicationPages
                 // update data
                 _ddlist.DataSource = DataSource;
                 _ddlist.DataTextField = "TextField";
-                _ddlist.DataBind();
+                try
+                {
+                    _ddlist.DataBind();
+                }
+                catch (ArgumentException)
+                {
+                    // A selection set before this binding may be missing from the filtered items,
+                    // or differ from the index that the posted form chose; the items are bound.
+                }
 
                 // change state
                 _ddlist.Enabled = _ddlist.Items.Count > 0;
