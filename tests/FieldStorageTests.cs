@@ -39,6 +39,19 @@ namespace Tests
     }
 
     [Theory, MemberData(nameof(Parts))]
+    public void TheNextColumnAddedDoesNotTakeTheSettingsOfTheLastOne(Type part, string typeName)
+    {
+      dynamic first = Activator.CreateInstance(part, OrderFields(), typeName, "First " + typeName);
+      first.ParentField = "Country";
+      OrderFields().Add((SPField)first);
+
+      dynamic second = Activator.CreateInstance(part, OrderFields(), typeName, "Second " + typeName);
+      string name = OrderFields().Add((SPField)second);
+
+      Assert.Equal("", ((dynamic)OrderFields().GetFieldByInternalName(name)).ParentField);
+    }
+
+    [Theory, MemberData(nameof(Parts))]
     public void CanBeParentThatWasNeverSetIsFalse(Type part, string typeName)
     {
       dynamic field = Activator.CreateInstance(part, OrderFields(), typeName, "Never set");

@@ -24,10 +24,10 @@ namespace Tests
     }
 
     /// <summary>Adds a column of Locations' shown column to Orders; its internal name is its name.</summary>
-    private static void AddColumn(Site site, string type, string name, string shown, string parent = "(None)", bool broadcast = false, bool required = false)
+    private static void AddColumn(Site site, string type, string name, string shown, string parent = "(None)", bool broadcast = false, bool required = false, bool multiple = false)
     {
-      NewColumn(site, type).Set("ColumnName", name).Check("ColumnRequired", required)
-        .Choose(ShownColumn, shown).Choose(ParentColumn, parent).Check(Broadcast, broadcast).Click("Ok");
+      NewColumn(site, type).Set("ColumnName", name).Check("ColumnRequired", required).Choose(ShownColumn, shown)
+        .Choose(ParentColumn, parent).Check(Broadcast, broadcast).Check(MultipleValues, multiple).Click("Ok");
     }
 
     [Theory, MemberData(nameof(Parts))]
@@ -129,8 +129,10 @@ namespace Tests
       {
         AddColumn(site, type, "Country", "Country", broadcast: true);
         AddColumn(site, type, "Town", "City", "Country", required: true);
+        AddColumn(site, type, "Site", "Title", multiple: true);
         Page page = site.Open("Item.aspx?List=" + Orders + "&Mode=New");
         Assert.Equal(new[] { "(None)", "France", "Germany", "Spain" }, page.Options("Field_Country"));
+        Assert.Equal("Berlin office", page.Options("Field_Site")[0]);
         Assert.Empty(page.Options("Field_Town"));
 
         page = page.Set("Text_Title", "Second order").Click("Save");
@@ -139,7 +141,7 @@ namespace Tests
         page = page.Choose("Field_Country", "Germany");
         Assert.Equal(new[] { "Berlin", "Hamburg", "Munich" }, page.Options("Field_Town"));
         page = page.Choose("Field_Town", "Munich").Click("Save");
-        Assert.Contains("Second orderGermanyMunich", page.Text);
+        Assert.Contains("Second orderGermanyMunichBerlin office", page.Text);
       }
     }
 
