@@ -30,6 +30,19 @@ namespace Tests
         .Choose(ParentColumn, parent).Check(Broadcast, broadcast).Check(MultipleValues, multiple).Click("Ok");
     }
 
+    /// <summary>The settings page of an Orders column shows what is stored: Locations, the shown column, parent, options and URL.</summary>
+    private static Page Stored(Site site, string column, string shown, string parent, bool options, string url)
+    {
+      Page page = site.Open("Field.aspx?List=" + Orders + "&Field=" + column);
+      Assert.Equal("Locations", page.Html.GetElementbyId("Editor_LabelLookupFieldTargetListTitle").InnerText);
+      Assert.Equal(shown, page.SelectedText(ShownColumn));
+      Assert.Equal(parent, page.SelectedText(ParentColumn));
+      Assert.Equal(options, page.IsChecked(Broadcast));
+      Assert.Equal(options, page.IsChecked(MultipleValues));
+      Assert.Equal(url, page.Element(SiteUrl).GetAttributeValue("value", ""));
+      return page;
+    }
+
     [Theory, MemberData(nameof(Parts))]
     public void AddAColumn(string type)
     {
@@ -48,13 +61,7 @@ namespace Tests
         page.Choose(TargetList, "Locations").Set("ColumnName", "City").Choose(ShownColumn, "City").Choose(ParentColumn, "Country")
           .Check(Broadcast, true).Check(MultipleValues, true).Set(SiteUrl, site.Root).Click("Ok");
 
-        page = site.Open("Field.aspx?List=" + Orders + "&Field=City");
-        Assert.Equal("Locations", page.Html.GetElementbyId("Editor_LabelLookupFieldTargetListTitle").InnerText);
-        Assert.Equal("City", page.SelectedText(ShownColumn));
-        Assert.Equal("Country", page.SelectedText(ParentColumn));
-        Assert.True(page.IsChecked(Broadcast));
-        Assert.True(page.IsChecked(MultipleValues));
-        Assert.Equal(site.Root, page.Element(SiteUrl).GetAttributeValue("value", ""));
+        Stored(site, "City", "City", "Country", true, site.Root);
       }
     }
 
@@ -104,21 +111,10 @@ namespace Tests
       {
         AddColumn(site, type, "Country", "Country", broadcast: true);
         AddColumn(site, type, "City", "City", "Country");
-        Page page = site.Open("Field.aspx?List=" + Orders + "&Field=City");
-        Assert.Equal("Locations", page.Html.GetElementbyId("Editor_LabelLookupFieldTargetListTitle").InnerText);
-        Assert.Equal("City", page.SelectedText(ShownColumn));
-        Assert.Equal("Country", page.SelectedText(ParentColumn));
-        Assert.False(page.IsChecked(Broadcast));
-        Assert.False(page.IsChecked(MultipleValues));
+        Stored(site, "City", "City", "Country", false, "")
+          .Choose(ShownColumn, "Title").Check(Broadcast, true).Check(MultipleValues, true).Set(SiteUrl, site.Root).Click("Ok");
 
-        page.Choose(ShownColumn, "Title").Check(Broadcast, true).Check(MultipleValues, true).Set(SiteUrl, site.Root).Click("Ok");
-
-        page = site.Open("Field.aspx?List=" + Orders + "&Field=City");
-        Assert.Equal("Title", page.SelectedText(ShownColumn));
-        Assert.Equal("Country", page.SelectedText(ParentColumn));
-        Assert.True(page.IsChecked(Broadcast));
-        Assert.True(page.IsChecked(MultipleValues));
-        Assert.Equal(site.Root, page.Element(SiteUrl).GetAttributeValue("value", ""));
+        Stored(site, "City", "Title", "Country", true, site.Root);
       }
     }
 
