@@ -36,11 +36,7 @@ namespace Microsoft.SharePoint
     public string InternalName { get { return GetProperty("Name"); } }
     public string TypeAsString { get { return GetProperty("Type"); } }
 
-    public string Title
-    {
-      get { return GetProperty("DisplayName"); }
-      set { _node.SetAttribute("DisplayName", value); }
-    }
+    public string Title { get { return GetProperty("DisplayName"); } }
 
     public bool Required
     {
@@ -48,11 +44,7 @@ namespace Microsoft.SharePoint
       set { SetBool("Required", value); }
     }
 
-    public bool Hidden
-    {
-      get { return GetBool("Hidden"); }
-      set { SetBool("Hidden", value); }
-    }
+    public bool Hidden { get { return GetBool("Hidden"); } }
 
     /// <summary>Set on a column that has an ID, the schema is stored at once.</summary>
     public string SchemaXml

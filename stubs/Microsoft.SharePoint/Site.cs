@@ -33,7 +33,7 @@ namespace Microsoft.SharePoint
   }
 
   /// <summary>Opens the one site: any absolute http(s) URL, whatever its host and port.</summary>
-  public class SPSite : IDisposable
+  public class SPSite
   {
     private readonly Uri _uri;
 
@@ -63,11 +63,9 @@ namespace Microsoft.SharePoint
       if (web == null) throw new FileNotFoundException("There is no web with the id " + id + ".");
       return new SPWeb(web, this);
     }
-
-    public void Dispose() { }
   }
 
-  public class SPWeb : IDisposable
+  public class SPWeb
   {
     internal readonly WebData Data;
 
@@ -89,7 +87,6 @@ namespace Microsoft.SharePoint
     }
 
     public void Close() { }
-    public void Dispose() { }
   }
 
   public class SPListCollection : IEnumerable
@@ -275,11 +272,6 @@ namespace Microsoft.SharePoint
 
     public int LookupId { get; private set; }
     public string LookupValue { get; private set; }
-
-    public override string ToString()
-    {
-      return LookupId + ";#" + LookupValue;
-    }
   }
 
   /// <summary>
@@ -356,7 +348,6 @@ namespace Microsoft.SharePoint
     }
 
     public string TypeName { get { return Value("TypeName"); } }
-    public string ParentType { get { return Value("ParentType"); } }
     public string TypeDisplayName { get { return Value("TypeDisplayName"); } }
     public bool UserCreatable { get { return Value("UserCreatable") == "TRUE"; } }
     public string FieldTypeClass { get { return Value("FieldTypeClass"); } }

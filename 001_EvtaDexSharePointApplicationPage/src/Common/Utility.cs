@@ -53,8 +53,8 @@ namespace EvtaDex.SharePoint.ApplicationPages.Common
 
     /// <summary>
     /// Fills the drop-down with the list's visible columns (value: internal name, text: title) and
-    /// selects selectedField where it is there. The owner list leaves the choice unchanged; a column
-    /// named by excludedField is left out, none where it is null.
+    /// selects selectedField where it is there. The owner list, where the column is added, does not
+    /// change the columns offered; a column named by excludedField is left out, none where it is null.
     /// </summary>
     public static void PopulateShowFieldDropDown(DropDownList dropDown, SPList list, Guid ownerListId, string selectedField, string excludedField)
     {
