@@ -163,6 +163,19 @@ namespace Tests
     }
 
     [Theory, MemberData(nameof(Parts))]
+    public void RequiredParentFiltersByItsFirstItem(string type)
+    {
+      using (var site = new Site())
+      {
+        AddColumn(site, type, "Country", "Country", broadcast: true, required: true);
+        AddColumn(site, type, "City", "City", "Country");
+        Page page = site.Open("Item.aspx?List=" + Orders + "&Mode=New");
+        Assert.Equal("France", page.SelectedText("Field_Country"));
+        Assert.Equal(new[] { "(None)", "Bordeaux", "Lyon", "Paris" }, page.Options("Field_City"));
+      }
+    }
+
+    [Theory, MemberData(nameof(Parts))]
     public void EditAndViewAnItem(string type)
     {
       using (var site = new Site())

@@ -309,10 +309,12 @@ namespace ConnectedFieldLookup2010.ApplicationPages
 
             if (_ddlist != null)
             {
-                // Index 0 is treated as "nothing chosen", which assumes the none row sits at index
-                // 0; the stored value is the display text, because child queries compare parent
-                // columns as Text.
+                // Index 0 is treated as "nothing chosen", where the none row sits; a required
+                // column has none, so its first item is a choice too. The stored value is the
+                // display text, because child queries compare parent columns as Text.
                 val = _ddlist.SelectedIndex > 0 ? _ddlist.SelectedItem.Text : null;
+                if (val == null && _connectedLookupField.Required && _ddlist.Items.Count > 0)
+                    val = _ddlist.SelectedItem.Text;
             }
 
             if (_connectedLookupField.CanBeParent)
@@ -327,11 +329,9 @@ namespace ConnectedFieldLookup2010.ApplicationPages
             {
                 if (_ddlist != null)
                 {
-                    // The stored value depends on the current drop-down selection, not on the
-                    // passed value: when nothing is selected the key is reset to null even if a
-                    // value was passed, and when an item is selected the passed value is stored,
-                    // including null for cleared children.
-                    if (_ddlist.SelectedIndex > 0)
+                    // The passed value is stored, null for nothing chosen and for cleared
+                    // children.
+                    if (val != null)
                     {
                         if (StorageSelect.ContainsKey(key))
                             StorageSelect[key] = val;
