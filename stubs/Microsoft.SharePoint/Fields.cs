@@ -186,7 +186,7 @@ namespace Microsoft.SharePoint
 
     internal string SchemaOf(string internalName)
     {
-      string schema = Schemas().FirstOrDefault(s => SPField.Parse(s).GetAttribute("Name") == internalName);
+      string schema = Find("Name", internalName);
       if (schema == null) throw new ArgumentException("Column does not exist: " + internalName + ".");
       return schema;
     }
@@ -199,8 +199,7 @@ namespace Microsoft.SharePoint
     /// <summary>The column of that internal name, else of that title.</summary>
     public SPField GetField(string name)
     {
-      string schema = Schemas().FirstOrDefault(s => SPField.Parse(s).GetAttribute("Name") == name)
-        ?? Schemas().FirstOrDefault(s => SPField.Parse(s).GetAttribute("DisplayName") == name);
+      string schema = Find("Name", name) ?? Find("DisplayName", name);
       if (schema == null) throw new ArgumentException("Column does not exist: " + name + ".");
       return Create(schema);
     }
@@ -213,7 +212,7 @@ namespace Microsoft.SharePoint
       {
         string title = new string((field.Title ?? string.Empty).Where(char.IsLetterOrDigit).ToArray());
         name = title.Length == 0 ? "Field" : title;
-        for (int n = 1; Schemas().Any(s => SPField.Parse(s).GetAttribute("Name") == name); n++) name = title + n;
+        for (int n = 1; Find("Name", name) != null; n++) name = title + n;
         field.SetProperty("ID", Guid.NewGuid().ToString("B"));
         field.SetProperty("Name", name);
         List.Data.Fields.Add(field.SchemaXml);
@@ -240,6 +239,12 @@ namespace Microsoft.SharePoint
     private string[] Schemas()
     {
       lock (Content.Sync) return List.Data.Fields.ToArray();
+    }
+
+    /// <summary>The schema whose attribute has that value, null where none.</summary>
+    private string Find(string attribute, string value)
+    {
+      return Schemas().FirstOrDefault(s => SPField.Parse(s).GetAttribute(attribute) == value);
     }
 
     private SPField Create(string schema)

@@ -311,8 +311,11 @@ namespace Microsoft.SharePoint
     {
       get
       {
-        string id = _context.Request["List"];
-        if (_list == null && !string.IsNullOrEmpty(id)) _list = Web.Lists[new Guid(id)];
+        if (_list == null)
+        {
+          string id = _context.Request["List"];
+          if (!string.IsNullOrEmpty(id)) _list = Web.Lists[new Guid(id)];
+        }
         return _list;
       }
     }
