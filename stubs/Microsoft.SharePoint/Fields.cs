@@ -148,10 +148,13 @@ namespace Microsoft.SharePoint
       set { SetBool("CountRelated", value); }
     }
 
+    /// <summary>The chosen item, in a collection where the column takes multiple values; null for none.</summary>
     public override object GetFieldValue(string value)
     {
       int id = LookupId(value);
-      return id > 0 ? new SPFieldLookupValue(id, GetFieldValueAsText(id)) : null;
+      if (id <= 0) return null;
+      var lookupValue = new SPFieldLookupValue(id, GetFieldValueAsText(id));
+      return AllowMultipleValues ? new SPFieldLookupValueCollection { lookupValue } : (object)lookupValue;
     }
 
     /// <summary>The shown column's text of the chosen item.</summary>

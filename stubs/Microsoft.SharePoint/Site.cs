@@ -68,6 +68,7 @@ namespace Microsoft.SharePoint
   public class SPWeb
   {
     internal readonly WebData Data;
+    private bool _closed;
 
     internal SPWeb(WebData data, SPSite site)
     {
@@ -86,7 +87,16 @@ namespace Microsoft.SharePoint
       get { return new SPFieldTypeDefinitionCollection(); }
     }
 
-    public void Close() { }
+    /// <summary>Closes the web; as on the host, its lists can no longer be read.</summary>
+    public void Close()
+    {
+      _closed = true;
+    }
+
+    internal void CheckOpen()
+    {
+      if (_closed) throw new InvalidOperationException("The web " + Data.Title + " has been closed.");
+    }
   }
 
   public class SPListCollection : IEnumerable
@@ -126,10 +136,10 @@ namespace Microsoft.SharePoint
 
     public SPWeb ParentWeb { get; private set; }
     public Guid ID { get { return Data.Id; } }
-    public string Title { get { return Data.Title; } }
+    public string Title { get { ParentWeb.CheckOpen(); return Data.Title; } }
     public bool Hidden { get { return Data.Hidden; } }
     public SPBaseType BaseType { get { return Data.BaseType; } }
-    public SPFieldCollection Fields { get { return new SPFieldCollection(this); } }
+    public SPFieldCollection Fields { get { ParentWeb.CheckOpen(); return new SPFieldCollection(this); } }
 
     public SPListItemCollection Items
     {
@@ -273,6 +283,9 @@ namespace Microsoft.SharePoint
     public int LookupId { get; private set; }
     public string LookupValue { get; private set; }
   }
+
+  /// <summary>The value of a lookup column that takes multiple values.</summary>
+  public class SPFieldLookupValueCollection : List<SPFieldLookupValue> { }
 
   /// <summary>
   /// The request's context: the root web, the list named by the request's List value, and item ID
