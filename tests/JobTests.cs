@@ -85,6 +85,10 @@ namespace Tests
 
         page = site.Open("Item.aspx?List=" + Orders + "&Mode=New");
         Assert.Equal(new[] { "(None)", "Finance", "Sales" }, page.Options("Field_Department"));
+
+        page = site.Open("Field.aspx?List=" + Orders + "&Field=Department");
+        Assert.Equal("Employees", page.Html.GetElementbyId("Editor_LabelLookupFieldTargetListTitle").InnerText);
+        Assert.Equal("Department", page.SelectedText(ShownColumn));
       }
     }
 
@@ -114,7 +118,14 @@ namespace Tests
         Stored(site, "City", "City", "Country", false, "")
           .Choose(ShownColumn, "Title").Check(Broadcast, true).Check(MultipleValues, true).Set(SiteUrl, site.Root).Click("Ok");
 
-        Stored(site, "City", "Title", "Country", true, site.Root);
+        Stored(site, "City", "Title", "Country", true, site.Root).Set(SiteUrl, site.Root + "hr").Click("Ok");
+        Stored(site, "City", "Title", "Country", true, site.Root + "hr");
+
+        // Documents holds a column of each type that counts related items.
+        Page counting = site.Open("Field.aspx?List=" + Documents + "&Field=Count" + type);
+        Assert.True(counting.IsDisabled(MultipleValues));
+        counting.Click("Ok");
+        Assert.True(site.Open("Field.aspx?List=" + Documents + "&Field=Count" + type).IsDisabled(MultipleValues));
       }
     }
 

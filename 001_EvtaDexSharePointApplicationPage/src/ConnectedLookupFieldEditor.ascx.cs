@@ -40,6 +40,12 @@ namespace EvtaDex.SharePoint.ApplicationPages
     private ConnectedLookupField fldLookup;
 
     /// <summary>
+    /// The other web that LookupList opened for the list it returns. The list is read after the
+    /// getter returns, so the web is closed when the control unloads.
+    /// </summary>
+    private SPWeb lookupWeb;
+
+    /// <summary>
     /// Event handler that is fired if the target List DropDown changes
     /// </summary>
     protected void DdlLookupFieldTargetList_Changed(object sender, EventArgs e)
@@ -175,7 +181,6 @@ namespace EvtaDex.SharePoint.ApplicationPages
       {
         SPList list = null;
         SPWeb web = Utility.GetWeb(Context, SiteUrl);
-        SPWeb lookupWeb = null;
         Guid guid;
         if (fldLookup == null)
           return null;
@@ -209,11 +214,22 @@ namespace EvtaDex.SharePoint.ApplicationPages
         catch (SPException)
         {
         }
-        // Closes the web opened for the cross-site case, also when the list lookup failed.
-        if (lookupWeb != null)
+        // Closes the web opened for the cross-site case when the list lookup failed; the web of a
+        // returned list stays open until the control unloads.
+        if (lookupWeb != null && list == null)
           lookupWeb.Close();
         return list;
       }
+    }
+
+    /// <summary>
+    /// Closes the web that LookupList opened for a list in another web
+    /// </summary>
+    protected override void OnUnload(EventArgs e)
+    {
+      if (lookupWeb != null)
+        lookupWeb.Close();
+      base.OnUnload(e);
     }
 
     /// <summary>
@@ -262,6 +278,9 @@ namespace EvtaDex.SharePoint.ApplicationPages
         // The target list is written only when the column is created.
         spLookupField.LookupList = DdlLookupFieldTargetList.SelectedValue;
         spLookupField.LookupWebId = currentWeb.ID;
+        // A new column does not count related items. InitializeWithField enables the multi-value
+        // option only when this is false.
+        spLookupField.CountRelated = false;
       }
 
       // Save remaining properties
@@ -275,11 +294,6 @@ namespace EvtaDex.SharePoint.ApplicationPages
       spLookupField.UnlimitedLengthInDocumentLibrary = cbxUnlimitedLengthInDocLib.Checked;
       spLookupField.CanBeParent = cbxBroadcastSelection.Checked;
       spLookupField.SiteUrl = SiteUrl;
-
-      spLookupField.LookupWebId = currentWeb.ID;
-      // Always saved as false. InitializeWithField enables the multi-value option only when this
-      // is false.
-      spLookupField.CountRelated = false;
     }
     /// <summary>
     /// This method is called when this field edit is loaded
@@ -356,8 +370,7 @@ namespace EvtaDex.SharePoint.ApplicationPages
           if (targetList == null)
           {
             LabelLookupFieldTargetListTitle.Text = SPHttpUtility.HtmlEncode(lookupList);
-            // The raw stored list value is put in the label but kept hidden.
-            LabelLookupFieldTargetListTitle.Visible = false;
+            LabelLookupFieldTargetListTitle.Visible = true;
 
             LabelLookupFieldTargetField.Text = SPHttpUtility.HtmlEncode(lookupField);
             LabelLookupFieldTargetField.Visible = true;

@@ -23,6 +23,9 @@ namespace ConnectedFieldLookup2010.ApplicationPages
         protected DropDownList DdlLookupFieldTargetField;
         protected DropDownList DdlLookupFieldTargetList;
         private ConnectedLookupField fldLookup;
+        // The other web that LookupList opened for the list it returns. The list is read after the
+        // getter returns, so the web is closed when the control unloads.
+        private SPWeb lookupWeb;
         protected Label LabelLookupFieldParentField;
         protected Label LabelLookupFieldParentFieldTitle;
         protected Label LabelLookupFieldTargetField;
@@ -219,7 +222,7 @@ namespace ConnectedFieldLookup2010.ApplicationPages
                     {
                         LabelLookupFieldTargetListTitle.Text =
                             SPHttpUtility.HtmlEncode(lookupList);
-                        LabelLookupFieldTargetListTitle.Visible = false;
+                        LabelLookupFieldTargetListTitle.Visible = true;
                         LabelLookupFieldTargetField.Text =
                             SPHttpUtility.HtmlEncode(lookupField);
                         LabelLookupFieldTargetField.Visible = true;
@@ -279,6 +282,8 @@ namespace ConnectedFieldLookup2010.ApplicationPages
             {
                 connectedLookupField.LookupList = DdlLookupFieldTargetList.SelectedValue;
                 connectedLookupField.LookupWebId = web.ID;
+                // A new column does not count related items; an existing one keeps its setting.
+                connectedLookupField.CountRelated = false;
             }
 
             // An empty value leaves the stored setting unchanged. Choosing "none" for the parent
@@ -297,9 +302,6 @@ namespace ConnectedFieldLookup2010.ApplicationPages
             connectedLookupField.UnlimitedLengthInDocumentLibrary = cbxUnlimitedLengthInDocLib.Checked;
             connectedLookupField.CanBeParent = cbxBroadcastSelection.Checked;
             connectedLookupField.SiteUrl = SiteUrl;
-            connectedLookupField.LookupWebId = web.ID;
-            // Every save from this page resets CountRelated to false.
-            connectedLookupField.CountRelated = false;
         }
 
         private static void PopulateShowFieldDropDown(DropDownList showField, 
@@ -325,7 +327,6 @@ namespace ConnectedFieldLookup2010.ApplicationPages
             {
                 SPList ret = null;
                 SPWeb web = Utility.GetWeb(Context, SiteUrl);
-                SPWeb lookupWeb = null;
 
                 if (fldLookup == null)
                 {
@@ -339,7 +340,7 @@ namespace ConnectedFieldLookup2010.ApplicationPages
                     id = Utility.ParseGuid(fldLookup.LookupList);
 
                     // The lookup list may live in another web of the same site collection. That
-                    // web is opened here and closed below.
+                    // web is opened here and closed when the control unloads.
                     if (web.ID != fldLookup.LookupWebId)
                     {
                         try
@@ -363,14 +364,23 @@ namespace ConnectedFieldLookup2010.ApplicationPages
                 {
                 }
 
-                // Only the web opened in this getter is closed.
-                if (lookupWeb != null)
+                // Only the web opened in this getter is closed, here when the list lookup failed.
+                if (lookupWeb != null && ret == null)
                 {
                     lookupWeb.Close();
                 }
 
                 return ret;
             }
+        }
+
+        protected override void OnUnload(EventArgs e)
+        {
+            if (lookupWeb != null)
+            {
+                lookupWeb.Close();
+            }
+            base.OnUnload(e);
         }
 
         /// <summary>
