@@ -193,11 +193,14 @@ namespace Tests
       {
         AddColumn(site, type, "Country", "Country", broadcast: true);
         AddColumn(site, type, "City", "City", "Country");
-        site.Open("Item.aspx?List=" + Orders + "&Mode=New").Choose("Field_Country", "France").Choose("Field_City", "Lyon").Click("Save");
+        AddColumn(site, type, "Site", "Title", multiple: true);
+        site.Open("Item.aspx?List=" + Orders + "&Mode=New").Choose("Field_Country", "France").Choose("Field_City", "Lyon")
+          .Choose("Field_Site", "Paris office").Click("Save");
 
         Page page = site.Open("Item.aspx?List=" + Orders + "&ID=2&Mode=Edit");
         Assert.Equal("France", page.SelectedText("Field_Country"));
         Assert.Equal("Lyon", page.SelectedText("Field_City"));
+        Assert.Equal("Paris office", page.SelectedText("Field_Site"));
 
         page = page.Choose("Field_Country", "Spain");
         Assert.Equal("Spain", page.SelectedText("Field_Country"));

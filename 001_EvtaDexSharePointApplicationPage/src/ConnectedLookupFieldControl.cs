@@ -123,7 +123,7 @@ namespace EvtaDex.SharePoint.ApplicationPages
 
                 // Записи с пустой строкой (Null) не нужны.
                 string lastLookupValue = string.Empty;
-                if (lookupItems.Count > 0)
+                if (lookupItems.Count > 0 && !string.IsNullOrEmpty(lookupFieldRaw.GetFieldValueAsText(lookupItems[0][_lookupField])))
                 {
                     lastLookupValue = lookupFieldRaw.GetFieldValueAsText(lookupItems[0][_lookupField]);
                     DataRow dr = dt.NewRow();
@@ -413,6 +413,8 @@ namespace EvtaDex.SharePoint.ApplicationPages
                 if (_connectedLookupField.CanBeParent)
                 {
                     _ddlist.AutoPostBack = true;
+                    // CreateChildControls may have attached the handler already.
+                    _ddlist.SelectedIndexChanged -= new EventHandler(ConnectedLookupField_SelectedIndexChanged);
                     _ddlist.SelectedIndexChanged += new EventHandler(ConnectedLookupField_SelectedIndexChanged);
                 }
             }
@@ -456,8 +458,10 @@ namespace EvtaDex.SharePoint.ApplicationPages
         {                        
             if (this.ItemFieldValue != null)
             {
-                int id = ((SPFieldLookupValue)this.ItemFieldValue).LookupId;
-                string value = ((SPFieldLookupValue)this.ItemFieldValue).LookupValue;
+                // Колонка с несколькими значениями хранит коллекцию, выбирается её первое значение.
+                SPFieldLookupValue lookupValue = this.ItemFieldValue as SPFieldLookupValue ?? ((SPFieldLookupValueCollection)this.ItemFieldValue)[0];
+                int id = lookupValue.LookupId;
+                string value = lookupValue.LookupValue;
 
                 if (_ddlist.Items.FindByValue(id.ToString()) != null)
                     _ddlist.SelectedValue = id.ToString();                             

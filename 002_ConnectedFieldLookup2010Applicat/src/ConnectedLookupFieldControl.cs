@@ -121,8 +121,8 @@ namespace ConnectedFieldLookup2010.ApplicationPages
 
                 string itemText = string.Empty;
                 // The first item is added before the loop so the loop can compare against its
-                // text, even when that text is empty; empty texts after it are skipped.
-                if (items.Count > 0)
+                // text; empty texts are skipped, the first one too.
+                if (items.Count > 0 && !string.IsNullOrEmpty(itemField.GetFieldValueAsText(items[0][_lookupField])))
                 {
                     itemText = itemField.GetFieldValueAsText(items[0][_lookupField]);
                     newRow = dataTable.NewRow();
@@ -455,8 +455,10 @@ namespace ConnectedFieldLookup2010.ApplicationPages
         {
             if (ItemFieldValue != null)
             {
-                int lookupId = ((SPFieldLookupValue)ItemFieldValue).LookupId;
-                string lookupVal = ((SPFieldLookupValue)ItemFieldValue).LookupValue;
+                // A column that takes multiple values holds a collection; its first value is selected.
+                SPFieldLookupValue lookupValue = ItemFieldValue as SPFieldLookupValue ?? ((SPFieldLookupValueCollection)ItemFieldValue)[0];
+                int lookupId = lookupValue.LookupId;
+                string lookupVal = lookupValue.LookupValue;
 
                 // The stored lookup is selected only if its id is still among the filtered items;
                 // otherwise the default first item remains.
