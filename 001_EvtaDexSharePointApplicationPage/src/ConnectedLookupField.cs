@@ -177,20 +177,18 @@ namespace EvtaDex.SharePoint.ApplicationPages
     /// </summary>
     internal void SetFieldAttributeValue(string attrName, string attrValue)
     {
-      // The cache is updated first, so the value can be read back even if saving fails.
-      _schemaXml = Utility.SetNamedStringItem(this.Node.OwnerDocument, Node, attrName, attrValue);
+      // The cache is updated first; the attribute is set on one parse of the schema, in its own
+      // document.
+      XmlNode node = this.Node;
+      _schemaXml = Utility.SetNamedStringItem(node.OwnerDocument, node, attrName, attrValue);
       // A column without an ID cannot store its schema yet, so the value waits on the thread until
-      // OnAdded.
-      try
-      {
-        // If field doesn't have an ID, store it on thread
-        // Else store it on field
-        if (this.GetProperty("ID") == null)
-          SetPropertyOnThread(attrName, attrValue);
-        else
-          this.SchemaXml = _schemaXml;
-      }
-      catch (Exception) { }
+      // OnAdded. A failure to store the schema reaches the caller.
+      // If field doesn't have an ID, store it on thread
+      // Else store it on field
+      if (this.GetProperty("ID") == null)
+        SetPropertyOnThread(attrName, attrValue);
+      else
+        this.SchemaXml = _schemaXml;
     }
 
     /// <summary>

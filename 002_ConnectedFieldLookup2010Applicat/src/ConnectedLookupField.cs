@@ -154,24 +154,19 @@ namespace ConnectedFieldLookup2010.ApplicationPages
 
         internal void SetFieldAttributeValue(string attrName, string attrValue)
         {
-
-            _schemaXml = Utility.SetNamedStringItem(Node.OwnerDocument, Node, attrName, attrValue);
+            // Node parses the schema anew on each access, so the attribute is set on one parse, in
+            // its own document.
+            XmlNode node = Node;
+            _schemaXml = Utility.SetNamedStringItem(node.OwnerDocument, node, attrName, attrValue);
 
             //the schema is only persisted for existing fields; for a new field the value is kept in memory
-            try
-            {
-                // The ID property exists only once the field has been added. Before that, the
-                // value is parked in a thread data slot named after the attribute.
-                if (GetProperty("ID") != null)
-                    SchemaXml = _schemaXml;
-                else
-                    SetPropertyOnThread(attrName, attrValue);
-
-            }
-            catch (Exception)
-            {
-            }
-
+            // The ID property exists only once the field has been added. Before that, the
+            // value is parked in a thread data slot named after the attribute. A failure to store
+            // the schema reaches the caller.
+            if (GetProperty("ID") != null)
+                SchemaXml = _schemaXml;
+            else
+                SetPropertyOnThread(attrName, attrValue);
         }
 
         internal string GetFieldAttributeValue(string attrName)

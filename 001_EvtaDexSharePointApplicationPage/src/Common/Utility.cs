@@ -42,8 +42,8 @@ namespace EvtaDex.SharePoint.ApplicationPages.Common
     }
 
     /// <summary>
-    /// Sets an attribute on the node itself, empty for a null value, and returns the node's XML.
-    /// The document may be another parse of the same schema, so it is not written to.
+    /// Sets an attribute on the node, empty for a null value, and returns the node's XML. The
+    /// document is the node's own.
     /// </summary>
     public static string SetNamedStringItem(XmlDocument doc, XmlNode node, string name, string value)
     {
