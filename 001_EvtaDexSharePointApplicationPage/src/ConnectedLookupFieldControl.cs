@@ -123,9 +123,12 @@ namespace EvtaDex.SharePoint.ApplicationPages
 
                 // Записи с пустой строкой (Null) не нужны.
                 string lastLookupValue = string.Empty;
-                if (lookupItems.Count > 0 && !string.IsNullOrEmpty(lookupFieldRaw.GetFieldValueAsText(lookupItems[0][_lookupField])))
+                if (lookupItems.Count > 0)
                 {
                     lastLookupValue = lookupFieldRaw.GetFieldValueAsText(lookupItems[0][_lookupField]);
+                }
+                if (!string.IsNullOrEmpty(lastLookupValue))
+                {
                     DataRow dr = dt.NewRow();
                     dr[0] = lookupItems[0].ID;
                     dr[1] = lastLookupValue;

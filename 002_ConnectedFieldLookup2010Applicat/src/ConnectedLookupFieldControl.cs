@@ -122,9 +122,12 @@ namespace ConnectedFieldLookup2010.ApplicationPages
                 string itemText = string.Empty;
                 // The first item is added before the loop so the loop can compare against its
                 // text; empty texts are skipped, the first one too.
-                if (items.Count > 0 && !string.IsNullOrEmpty(itemField.GetFieldValueAsText(items[0][_lookupField])))
+                if (items.Count > 0)
                 {
                     itemText = itemField.GetFieldValueAsText(items[0][_lookupField]);
+                }
+                if (!string.IsNullOrEmpty(itemText))
+                {
                     newRow = dataTable.NewRow();
                     newRow[0] = items[0].ID;
                     newRow[1] = itemText;
