@@ -92,9 +92,9 @@ namespace ConnectedFieldLookup2010.ApplicationPages
             get
             {
                 // Initialization
-                Guid webId = Common.Utility.ParseGuid(_lookupList);
+                Guid listId = Common.Utility.ParseGuid(_lookupList);
                 SPWeb lookupWeb = Common.Utility.GetWeb(Context, _siteUrl);
-                SPList lookupList = lookupWeb.Lists[webId];
+                SPList lookupList = lookupWeb.Lists[listId];
                 SPQuery query = new SPQuery();
                 query.ViewXml = GetView();
 

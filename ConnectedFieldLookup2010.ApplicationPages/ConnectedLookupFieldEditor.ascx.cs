@@ -391,10 +391,10 @@ namespace ConnectedFieldLookup2010.ApplicationPages
         {
             get
             {
-                string siteID = Request.QueryString.Get("List");
-                if (!String.IsNullOrEmpty(siteID))
+                string listId = Request.QueryString.Get("List");
+                if (!String.IsNullOrEmpty(listId))
                 {
-                    return Utility.ParseGuid(siteID);
+                    return Utility.ParseGuid(listId);
                 }
                 return Guid.Empty;
             }
