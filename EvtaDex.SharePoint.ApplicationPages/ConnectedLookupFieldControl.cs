@@ -397,13 +397,13 @@ namespace EvtaDex.SharePoint.ApplicationPages
 
             foreach (object key in htableTemp.Keys)
             {
-                string key1 = key.ToString();
+                string childField = key.ToString();
                 if (htableTemp[key].ToString() == parentField)
                 {
-                    if (_childFields.Contains(key1) == false)
+                    if (_childFields.Contains(childField) == false)
                     {
-                        _childFields.Add(key1);
-                        BuildHierarchyDown(key1);
+                        _childFields.Add(childField);
+                        BuildHierarchyDown(childField);
                     }
                 }
             }
@@ -501,15 +501,15 @@ namespace EvtaDex.SharePoint.ApplicationPages
             for(int i = 0; i < _parentFields.Count; i++)
             { 
                 string lookup = _parentFields[i].ToString();
-                string idLookup = StorageSelect[lookup] as string;
+                string selectedText = StorageSelect[lookup] as string;
                 string name = string.Format("<FieldRef Name=\"{0}\"/>", lookup);
               
                 string value;
                 
-                if (string.IsNullOrEmpty(idLookup) == false)
+                if (string.IsNullOrEmpty(selectedText) == false)
                 {
-                     string item2 = string.Format("<Value Type=\"Text\">{0}</Value>", SecurityElement.Escape(idLookup));
-                     value = "<Eq>" + name + item2 + "</Eq>";
+                     string valueXml = string.Format("<Value Type=\"Text\">{0}</Value>", SecurityElement.Escape(selectedText));
+                     value = "<Eq>" + name + valueXml + "</Eq>";
                 }
                 else
                 {
@@ -550,15 +550,15 @@ namespace EvtaDex.SharePoint.ApplicationPages
                 for(int i = 0; i < _parentFields.Count; i++)
                 { 
                     string lookup = _parentFields[i].ToString();
-                    string idLookup = StorageSelect[lookup] as string;
+                    string selectedText = StorageSelect[lookup] as string;
                     string name = string.Format("<FieldRef Name=\"{0}\"/>", lookup);
                   
                     string value;
                     
-                    if (string.IsNullOrEmpty(idLookup) == false)
+                    if (string.IsNullOrEmpty(selectedText) == false)
                     {
-                         string item2 = string.Format("<Value Type=\"Text\">{0}</Value>", SecurityElement.Escape(idLookup));
-                         value = "<Eq>" + name + item2 + "</Eq>";
+                         string valueXml = string.Format("<Value Type=\"Text\">{0}</Value>", SecurityElement.Escape(selectedText));
+                         value = "<Eq>" + name + valueXml + "</Eq>";
                     }
                     else
                     {
