@@ -147,7 +147,7 @@ namespace ConnectedFieldLookup2010.ApplicationPages
                 // A new control is created on every access and bound to this field through its
                 // internal name.
                 BaseFieldControl fieldControl = new ConnectedLookupFieldControl();
-                ((Microsoft.SharePoint.WebControls.FieldMetadata)fieldControl).FieldName = this.InternalName;
+                fieldControl.FieldName = this.InternalName;
                 return fieldControl;
             }
         }

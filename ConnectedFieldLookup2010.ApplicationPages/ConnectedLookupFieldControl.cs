@@ -527,7 +527,7 @@ namespace ConnectedFieldLookup2010.ApplicationPages
             {
                 if (i > 1)
                 {
-                    WhereTemp = "<And>" + WhereTemp + "</And>"; ;
+                    WhereTemp = "<And>" + WhereTemp + "</And>";
                 }
 
                 WhereTemp += alWhere[i];
