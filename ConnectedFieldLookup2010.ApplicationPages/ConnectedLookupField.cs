@@ -50,7 +50,6 @@ namespace ConnectedFieldLookup2010.ApplicationPages
         {
             get
             {
-                XmlElement node = null;
                 XmlDocument doc = new XmlDocument();
                 // Without a resolver, no external DTD or entity referenced by the schema is
                 // fetched.
@@ -68,10 +67,8 @@ namespace ConnectedFieldLookup2010.ApplicationPages
                     // The second attempt parses the schema with control characters removed.
                     doc.LoadXml(SPStringUtility.RemoveControlChars(_schemaXml));
                 }
-                
-                node = doc.DocumentElement;
-                
-                return node;
+
+                return doc.DocumentElement;
             }
         }
 

@@ -461,7 +461,6 @@ namespace ConnectedFieldLookup2010.ApplicationPages
                 // A column that takes multiple values holds a collection; its first value is selected.
                 SPFieldLookupValue lookupValue = ItemFieldValue as SPFieldLookupValue ?? ((SPFieldLookupValueCollection)ItemFieldValue)[0];
                 int lookupId = lookupValue.LookupId;
-                string lookupVal = lookupValue.LookupValue;
 
                 // The stored lookup is selected only if its id is still among the filtered items;
                 // otherwise the default first item remains.
@@ -471,8 +470,7 @@ namespace ConnectedFieldLookup2010.ApplicationPages
 
         private string GetUnifiedName(string name)
         {
-            string UnifiedName = string.Format("{0}_{1}", _lookupList, name);
-            return UnifiedName;
+            return string.Format("{0}_{1}", _lookupList, name);
         }
 
         private void ShowParents()
@@ -482,10 +480,8 @@ namespace ConnectedFieldLookup2010.ApplicationPages
 
         private string GetViewFields()
         {
-            string ViewFields =
-                string.Format("<ViewFields><FieldRef Name=\"{0}\"/></ViewFields>",
+            return string.Format("<ViewFields><FieldRef Name=\"{0}\"/></ViewFields>",
                     _lookupField);
-            return ViewFields;
         }
 
         private string GetWhere()
@@ -546,10 +542,8 @@ namespace ConnectedFieldLookup2010.ApplicationPages
 
         private string GetOrderBy()
         {
-            string OrderBy =
-                string.Format("<OrderBy><FieldRef Ascending = \"TRUE\" Name = \"{0}\" /></OrderBy>",
+            return string.Format("<OrderBy><FieldRef Ascending = \"TRUE\" Name = \"{0}\" /></OrderBy>",
                 _lookupField);
-            return OrderBy;
         }
 
         private string GetQuery()

@@ -85,7 +85,6 @@ namespace ConnectedFieldLookup2010.ApplicationPages
         protected void DdlLookupFieldParentField_Changed(object sender,
             System.EventArgs e)
         {
-            string selectedParentField = DdlLookupFieldParentField.SelectedValue;
         }
 
         protected void DdlLookupFieldTargetField_Changed(object sender,

@@ -53,7 +53,6 @@ namespace EvtaDex.SharePoint.ApplicationPages
 		{
 			get
 			{
-				XmlElement node = null;
 				XmlDocument doc = new XmlDocument();
 
         // The cached schema is also updated by SetFieldAttributeValue, so reads see values set
@@ -73,11 +72,9 @@ namespace EvtaDex.SharePoint.ApplicationPages
 				}
 
 				// Get custom element to store lookup information
-				node = doc.DocumentElement;
-
 				// A fresh document is built on each call. Edits to the returned node reach the
 				// column only through SetFieldAttributeValue.
-				return node;
+				return doc.DocumentElement;
 			}
 		}
     

@@ -464,7 +464,6 @@ namespace EvtaDex.SharePoint.ApplicationPages
                 // Колонка с несколькими значениями хранит коллекцию, выбирается её первое значение.
                 SPFieldLookupValue lookupValue = this.ItemFieldValue as SPFieldLookupValue ?? ((SPFieldLookupValueCollection)this.ItemFieldValue)[0];
                 int id = lookupValue.LookupId;
-                string value = lookupValue.LookupValue;
 
                 if (_ddlist.Items.FindByValue(id.ToString()) != null)
                     _ddlist.SelectedValue = id.ToString();                             
@@ -483,11 +482,9 @@ namespace EvtaDex.SharePoint.ApplicationPages
 
         private string GetViewFields()
         {            
-            var viewFields = string.Format(
+            return string.Format(
                     @"<ViewFields><FieldRef Name=""{0}""/></ViewFields>",
                     _lookupField);
-
-            return viewFields;
         }
         
         private string GetWhere(bool isOld)
@@ -589,11 +586,8 @@ namespace EvtaDex.SharePoint.ApplicationPages
 
         private string GetOrderBy()
         {
-            string orderBy =
-                  string.Format(
+            return string.Format(
                      "<OrderBy><FieldRef Ascending = \"TRUE\" Name = \"{0}\" /></OrderBy>", _lookupField);
-
-            return orderBy;
         }
 
         private string GetQuery()

@@ -105,7 +105,6 @@ namespace EvtaDex.SharePoint.ApplicationPages
     /// </summary>
     protected void DdlLookupFieldParentField_Changed(object sender, EventArgs e)
 		{
-      string selectedValue = DdlLookupFieldParentField.SelectedValue;
     }
     
     /// <summary>
